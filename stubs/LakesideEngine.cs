@@ -52,7 +52,7 @@ public class LakesideEngine
             book.TryGetValue("text", out text);
             string name = SecurityElement.Escape((string)title);
             var page = new StringBuilder();
-            foreach (string line in (Convert.ToString(text) ?? "").Split('\n'))
+            foreach (string line in Convert.ToString(text).Split('\n'))
                 page.Append("<p>").Append(SecurityElement.Escape(line.TrimEnd('\r'))).Append("</p>\n");
             Directory.CreateDirectory(store);
             string path = Path.Combine(store, Guid.NewGuid().ToString("N") + ".epub");
