@@ -52,8 +52,7 @@ public class Bridge
             if (size < 1 || size > 60 * 1024 * 1024) throw new InvalidDataException("传入的图书数据过大。");
             byte[] data = new byte[size];
             ReadAll(input, data);
-            string text = Encoding.UTF8.GetString(data);
-            Dictionary<string, object> request = Json.Deserialize<Dictionary<string, object>>(text);
+            Dictionary<string, object> request = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(data));
             string root = Environment.GetEnvironmentVariable("LAKESIDE_DATA_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lakeside");
             Directory.CreateDirectory(root);
             // A ping only records the time for "edge" or "chrome" and never starts the engine.
