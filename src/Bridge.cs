@@ -83,10 +83,10 @@ public class Bridge
             string epubPath = null;
             using (Process process = Process.Start(start))
             {
-                var value = new { value = "extension", method = "receive", data = new { value = payload, store = Path.Combine(root, "materials", "extension") } };
+                var command = new { value = "extension", method = "receive", data = new { value = payload, store = Path.Combine(root, "materials", "extension") } };
                 // The trailing newline ends the single request line; closing stdin afterwards
                 // signals the engine that no more input follows.
-                byte[] body = Encoding.UTF8.GetBytes(Json.Serialize(value) + "\n");
+                byte[] body = Encoding.UTF8.GetBytes(Json.Serialize(command) + "\n");
                 process.StandardInput.BaseStream.Write(body, 0, body.Length);
                 process.StandardInput.Close();
                 string line;
