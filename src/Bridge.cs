@@ -65,8 +65,8 @@ public class Bridge
                 return;
             }
 
-            // The parent of this executable's folder; the engine sits beside that folder, and the
-            // desktop app one level above it.
+            // The parent of this executable's folder; the engine's folder sits in it beside this one,
+            // and the desktop app one level above it.
             string appRoot = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).FullName;
             string directory = Path.Combine(root, "engine");
             Directory.CreateDirectory(directory);
